@@ -397,6 +397,34 @@ namespace AshWealth {
                 now, mx, word, Math.Abs(delta), dayB - dayA);
         }
 
+        /// <summary>
+        /// Keeps the open panel live: the header every call, the legend text when the selection
+        /// changed, and the graph when a sample arrived or the selection changed.
+        /// </summary>
+        static void Refresh() {
+            if (!IsOpen || _headline == null) return;
+            var b = WealthHistory.HasLatest ? WealthHistory.Latest : WealthModel.Compute();
+            _headline.Text = WealthI18n.F("{0:n0} cr", b.NetWorth);
+            _sub.Text = WealthEvents.HasTier
+                ? WealthI18n.F("Tier: {0} — {1}", WealthI18n.L(WealthEvents.CurrentTier.Name), WealthI18n.L(WealthEvents.CurrentTier.Flavor)) : "";
+            _caravanStatus.Text = CaravanStatusText();
+            bool selChanged = _selDirty;
+            if (_selDirty) {
+                _selDirty = false;
+                _seriesLabel.Text = _selected.HasValue ? WealthCategories.Label(_selected.Value).ToUpperInvariant() : WealthI18n.L("TOTAL WEALTH");
+                _seriesLabel.AddThemeColorOverride("font_color", SeriesColor(_selected));
+                // Legend entry 0 is the total, then WealthCategories.Order, as BuildLegend laid them out.
+                for (int i = 0; i < _legend.Count; i++) {
+                    WealthCat? item = i == 0 ? (WealthCat?)null : WealthCategories.Order[i - 1];
+                    string name = item.HasValue ? WealthCategories.Label(item.Value) : WealthI18n.L("Total");
+                    float v = item.HasValue ? b.CategoryValue(item.Value) : b.NetWorth;
+                    _legend[i].Text = (item == _selected ? "▸ " : "") + $"{name}  {v:n0}";
+                }
+            }
+            int n = WealthHistory.Samples.Count;
+            if (n != _renderedCount || selChanged) { _renderedCount = n; RebuildGraph(); }
+        }
+
         /// <summary>Header status for the caravans the faction can trade with right now.</summary>
         static string CaravanStatusText() {
             if (TradeState.AnyCaravanPresent) {

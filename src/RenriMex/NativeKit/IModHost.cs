@@ -33,9 +33,9 @@ namespace RenriMex.NativeKit
         /// <summary>
         /// The owner, name and version given here are the same three TryQuery takes.
         /// </summary>
-        void PublishCapability<T>(string owner, string name, int version, Func<T> provide, T fallback,
-            Func<T, bool> validate = null, string unit = null, Func<T, double> scalar = null,
-            double scalarMin = double.NaN, double scalarMax = double.NaN, int refreshEveryTicks = 0);
+        void PublishCapability<T>(string owner, string name, int version, Func<T> provider, T defaultValue,
+            Func<T, bool> validate = null, string unit = null, Func<T, double> rescale = null,
+            double neutral = double.NaN, double naAbove = double.NaN, int freshForTicks = 0);
         bool TryQuery<T>(string owner, string name, int version, out T value);
     }
 
