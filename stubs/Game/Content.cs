@@ -20,7 +20,7 @@ namespace Ascent
             Database.Create<EventSeverityDec>("Neutral");
 
             foreach (string n in new[] { "Steel", "Wood", "StoneBlocks", "Cloth", "Leather", "Chitin", "Components", "HandgunAmmo",
-                                         "MagnumAmmo", "SmallRifleAmmo", "LargeRifleAmmo", "ShotgunAmmo", "Plasteel", "Gold" })
+                                         "MagnumAmmo", "SmallRifleAmmo", "LargeRifleAmmo", "ShotgunAmmo", "Plasteel", "Gold", "Rubber" })
                 Item<ItemDec>(n);
             Item<ItemDec>("Medicine").TreatmentQuality = 0.8f;
             foreach (string n in new[] { "Meat", "Potato", "PricklyPearFruit", "Berries" })

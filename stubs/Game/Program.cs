@@ -62,6 +62,7 @@ namespace Ascent
             Content.NewWorld();
             GameUI.Open();
             Localization.LoadLocals(Localization.Current);
+            Tick(1);
             Print("[game] colony ready on day " + World.Active.Time.CurrentTime.TotalDays.ToString("0.00"));
             return Flush();
         }
