@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using Ascent.Worlds;
 using Xunit;
 
 namespace AshWealth.Tests
@@ -26,6 +28,41 @@ namespace AshWealth.Tests
 
         /// <summary>Runs console lines in order; returns everything they printed.</summary>
         public string Run(params string[] lines) => string.Concat(lines.Select(Ascent.Game.Run));
+
+        /// <summary>Runs the console command with this label, as `cmds` lists it.</summary>
+        public string Cmd(string label)
+            => Run("cmd " + Regex.Match(Run("cmds"), @"\[(\d+)\] [^\n]*" + Regex.Escape(label)).Groups[1].Value);
+
+        /// <summary>Clicks the nth button (by `ui`) whose text contains <paramref name="text"/>, after the line holding <paramref name="after"/>.</summary>
+        public string Click(string text, string after = null, int nth = 0)
+        {
+            string ui = Run("ui");
+            if (after != null) ui = ui.Substring(ui.IndexOf(after, StringComparison.Ordinal));
+            Match m = Regex.Matches(ui, @"^\s*\[(\d+)\] (.*)$", RegexOptions.Multiline).Where(x => x.Groups[2].Value.Contains(text)).Skip(nth).First();
+            return Run("click " + m.Groups[1].Value);
+        }
+
+        /// <summary>No windows, letters, caravans, raid or trade state left from another test; time running.</summary>
+        public void Fresh()
+        {
+            ClosePanel(); ConvoyPanel.Close(); TradePanel.Close(); CaravanDialogue.CloseDialogue(); EventLetters.Clear();
+            CaravanRaid.ResetForWorld();
+            Cmd("Reset trade state");
+            World.Active.Time.SetPaused(false);
+            Run("tick 1");
+        }
+
+        /// <summary>Closes the wealth panel as the player does, through its menu-bar toggle.</summary>
+        public void ClosePanel()
+            => ((Godot.Button)Ascent.UI.GameUI.Instance.GetNodeOrNull("Side Elements/Menu Panel/Container/AshWealthButton")).ButtonPressed = false;
+
+        /// <summary>A caravan of the faction sent now and settled in for a frame.</summary>
+        public TradeCaravan SendCaravan(string faction = "Settler")
+        {
+            Cmd("Send " + faction + " caravan");
+            Run("tick 1");
+            return TradeState.Caravans.Last();
+        }
 
         private static string FindRoot()
         {

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Reflection;
+using System.Reflection.Emit;
 using Xunit;
 
 namespace AshWealth.Tests
@@ -24,6 +26,60 @@ namespace AshWealth.Tests
             Assert.Contains("0Harmony.dll is missing", log);
             Assert.DoesNotContain("Wealth & Trade ready", log);
             Assert.Contains("3 frame(s)", console);
+        }
+
+        [Fact]
+        public void J2_the_hub_starts_the_mod_first_and_the_game_loader_copy_stands_down()
+        {
+            var (console, log) = GameFixture.RunGame("--hub", "cmds", mods => GameFixture.CopyMod(mods));
+            Assert.Contains("initialising through the RenriMex Hub", log);
+            Assert.Contains("already started through the RenriMex Hub; the copy loaded through the game mod loader stands down.", log);
+            Assert.Contains("Trade: Send a caravan NOW (dev)", console);
+        }
+
+        [Fact]
+        public void J2_an_older_AshWealth_assembly_already_loaded_makes_this_copy_stand_down()
+        {
+            var (_, log) = GameFixture.RunGame("", "", mods =>
+            {
+                GameFixture.CopyMod(mods);
+                string old = Path.Combine(mods, "AAOld", "Assemblies");
+                Directory.CreateDirectory(old);
+                var asm = new PersistedAssemblyBuilder(new AssemblyName("AshWealth"), typeof(object).Assembly);
+                asm.DefineDynamicModule("AshWealth");
+                asm.Save(Path.Combine(old, "AshWealth.dll"));
+            });
+            Assert.Contains("an older copy of Wealth & Trade (AshWealth", log);
+            Assert.DoesNotContain("Wealth & Trade ready", log);
+        }
+
+        [Fact]
+        public void J3_the_settings_file_feeds_the_tunables_and_a_change_reapplies_them()
+        {
+            string cfg = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(typeof(WealthMod).Assembly.Location)), "settings.cfg");
+            try
+            {
+                File.WriteAllText(cfg, "caravan_frequency=Rare\ncaravan_max=2\ncaravan_stay=5.5\ncaravan_ambushes=false\nconvoys=0\n");
+                Assert.Contains("[settings] caravan_max changed to 2", _game.Run("tick 60"));
+                Assert.Equal((2, 5.5, 1.8, false, false), (WealthTunables.MaxConcurrent, WealthTunables.StayDays, WealthTunables.ArrivalGapMul, WealthTunables.Ambushes, WealthTunables.Convoys));
+                File.WriteAllText(cfg, "caravan_frequency=2\ncaravan_max=oops\n");
+                _game.Run("tick 60");
+                // An unreadable value keeps the default; unlisted keys return to theirs.
+                Assert.Equal((4, 3.0, 0.55, true, true), (WealthTunables.MaxConcurrent, WealthTunables.StayDays, WealthTunables.ArrivalGapMul, WealthTunables.Ambushes, WealthTunables.Convoys));
+            }
+            finally { File.Delete(cfg); }
+        }
+
+        [Fact]
+        public void J3_hub_settings_change_the_tunables_at_once()
+        {
+            var (console, log) = GameFixture.RunGame("--hub",
+                "set caravan_stay 6\nset caravan_ambushes false\ncmd 4\ntick 40\ncmd 15\ntick 2\nset caravan_stay nonsense",
+                mods => GameFixture.CopyMod(mods));
+            Assert.Matches(@"stays [56]\.\dd", log);
+            Assert.Contains("[raid][dev] forcing raid", log);
+            Assert.DoesNotContain("[raid] spawned", log);
+            Assert.Contains("caravan_stay does not take nonsense", console);
         }
     }
 }
