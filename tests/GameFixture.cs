@@ -34,11 +34,12 @@ namespace AshWealth.Tests
             => Run("cmd " + Regex.Match(Run("cmds"), @"\[(\d+)\] [^\n]*" + Regex.Escape(label)).Groups[1].Value);
 
         /// <summary>Clicks the nth button (by `ui`) whose text contains <paramref name="text"/>, after the line holding <paramref name="after"/>.</summary>
-        public string Click(string text, string after = null, int nth = 0)
+        public string Click(string text, string after = null, int nth = 0, bool exact = false)
         {
             string ui = Run("ui");
             if (after != null) ui = ui.Substring(ui.IndexOf(after, StringComparison.Ordinal));
-            Match m = Regex.Matches(ui, @"^\s*\[(\d+)\] (.*)$", RegexOptions.Multiline).Where(x => x.Groups[2].Value.Contains(text)).Skip(nth).First();
+            Match m = Regex.Matches(ui, @"^\s*\[(\d+)\] (.*)$", RegexOptions.Multiline)
+                .Where(x => exact ? x.Groups[2].Value == text : x.Groups[2].Value.Contains(text)).Skip(nth).First();
             return Run("click " + m.Groups[1].Value);
         }
 
