@@ -225,13 +225,16 @@ public static class CaravanRaid
         }
         else if (_target != null)
         {
-            TradeState.LoseCaravan(_target);
-            FactionRep.Add(_target.Faction, -4);
+            // Retiring the caravan calls OnCaravanRetired, which would clear _target as a caravan
+            // that left unharmed; the lost one is taken off the target first.
+            var lost = _target; _target = null;
+            TradeState.LoseCaravan(lost);
+            FactionRep.Add(lost.Faction, -4);
             try
             {
                 WealthEvents.ShowNotice(WealthI18n.L("Caravan lost"),
                     WealthI18n.F("The {0} caravan was overrun. Their kin won't forget you let it happen.",
-                        TradeCaravan.FactionLabel(_target.Faction)));
+                        TradeCaravan.FactionLabel(lost.Faction)));
             }
             catch { }
         }

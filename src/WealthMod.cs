@@ -90,10 +90,12 @@ namespace AshWealth
                     WealthHistory.Tick();
                     WealthEvents.Tick();
                     WealthPanel.Tick();
+                    // The raid is scored before TradeState retires a caravan whose people all fell,
+                    // so an overrun caravan counts as lost.
+                    CaravanRaid.Tick();
                     TradeState.Tick();
                     TradeRequests.Tick();
                     TradeConvoys.Tick();
-                    CaravanRaid.Tick();
                     TradePanel.Tick();
                     CaravanDialogue.Tick();
                     EventLetters.Tick();
