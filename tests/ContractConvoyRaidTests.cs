@@ -90,7 +90,7 @@ namespace AshWealth.Tests
             var route = TradeState.Routes[0];
             Assert.False(TradeConvoys.Dispatch(null, steel));
             Assert.False(TradeConvoys.Dispatch(route, new Dictionary<ItemDec, int>()));
-            Assert.False(TradeConvoys.Dispatch(route, new Dictionary<ItemDec, int> { [Item("Gold")] = 3 }));
+            Assert.False(TradeConvoys.Dispatch(route, new Dictionary<ItemDec, int> { [GameFixture.Unheld] = 3 }));
             for (int i = 0; i < TradeConvoys.MaxOut; i++) Assert.True(TradeConvoys.Dispatch(route, steel));
             Assert.False(TradeConvoys.CanDispatch);
             Assert.False(TradeConvoys.Dispatch(route, steel));

@@ -39,7 +39,7 @@ namespace AshWealth.Tests
             string ui = Run("ui");
             if (after != null) ui = ui.Substring(ui.IndexOf(after, StringComparison.Ordinal));
             Match m = Regex.Matches(ui, @"^\s*\[(\d+)\] (.*)$", RegexOptions.Multiline)
-                .Where(x => exact ? x.Groups[2].Value == text : x.Groups[2].Value.Contains(text)).Skip(nth).First();
+                .Where(x => exact ? x.Groups[2].Value == text : x.Groups[2].Value.Contains(text)).Skip(nth).FirstOrDefault() ?? throw new Exception("no button '" + text + "' in:\n" + ui);
             return Run("click " + m.Groups[1].Value);
         }
 
@@ -50,8 +50,14 @@ namespace AshWealth.Tests
             CaravanRaid.ResetForWorld();
             Cmd("Reset trade state");
             World.Active.Time.SetPaused(false);
+            // Markers show only for caravans on screen: the camera goes back over the colony.
+            Ascent.UI.CameraManager.Main.Position = new Godot.Vector3(32, 40, 32);
             Run("tick 1");
         }
+
+        /// <summary>An item nobody holds or stocks (names with "test" are never traded).</summary>
+        public static Ascent.Entities.ItemDec Unheld
+            => Dec.Database<Ascent.Entities.ItemDec>.Get("TestUnheld") ?? Dec.Database.Create<Ascent.Entities.ItemDec>("TestUnheld");
 
         /// <summary>Closes the wealth panel as the player does, through its menu-bar toggle.</summary>
         public void ClosePanel()

@@ -136,7 +136,7 @@ namespace AshWealth.Tests
             Assert.True(Ok(steel, -5));
             Assert.False(Ok(ware, stock + 1));
             Assert.False(Ok(steel, -(TradeState.ColonyCountOf(steel) + 1)));
-            Assert.False(Ok(Item("Gold"), -1));
+            Assert.False(Ok(GameFixture.Unheld, -1));
             car.Credits = 2;
             Assert.False(Ok(steel, -5));
             car.Credits = 5000;
