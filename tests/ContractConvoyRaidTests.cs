@@ -5,6 +5,7 @@ using Ascent.Entities;
 using Ascent.Worlds;
 using Dec;
 using Xunit;
+using static AshWealth.Tests.GameFixture;
 
 namespace AshWealth.Tests
 {
@@ -13,8 +14,6 @@ namespace AshWealth.Tests
     {
         private readonly GameFixture _game;
         public ContractConvoyRaidTests(GameFixture game) { _game = game; _game.Fresh(); }
-
-        private static ItemDec Item(string name) => Database<ItemDec>.Get(name);
 
         private static List<Human> Raiders()
             => World.Active.ActiveMap.GetSpawnedEntities<Human>().Where(h => h.Faction?.DecName == "Raiders").ToList();
@@ -90,7 +89,7 @@ namespace AshWealth.Tests
             var route = TradeState.Routes[0];
             Assert.False(TradeConvoys.Dispatch(null, steel));
             Assert.False(TradeConvoys.Dispatch(route, new Dictionary<ItemDec, int>()));
-            Assert.False(TradeConvoys.Dispatch(route, new Dictionary<ItemDec, int> { [GameFixture.Unheld] = 3 }));
+            Assert.False(TradeConvoys.Dispatch(route, new Dictionary<ItemDec, int> { [Unheld] = 3 }));
             for (int i = 0; i < TradeConvoys.MaxOut; i++) Assert.True(TradeConvoys.Dispatch(route, steel));
             Assert.False(TradeConvoys.CanDispatch);
             Assert.False(TradeConvoys.Dispatch(route, steel));

@@ -55,6 +55,8 @@ namespace AshWealth.Tests
             Run("tick 1");
         }
 
+        public static Ascent.Entities.ItemDec Item(string name) => Dec.Database<Ascent.Entities.ItemDec>.Get(name);
+
         /// <summary>An item nobody holds or stocks (names with "test" are never traded).</summary>
         public static Ascent.Entities.ItemDec Unheld
             => Dec.Database<Ascent.Entities.ItemDec>.Get("TestUnheld") ?? Dec.Database.Create<Ascent.Entities.ItemDec>("TestUnheld");

@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
+using RenriMex.NativeKit;
 using Xunit;
 
 namespace AshWealth.Tests
@@ -54,6 +56,24 @@ namespace AshWealth.Tests
         }
 
         [Fact]
+        public void A_patch_with_unset_fields_fails_with_an_exception_naming_it()
+        {
+            var e = Assert.Throws<GamePatchException>(() => GamePatches.Apply(new HarmonyLib.Harmony("test"), typeof(UnsetPatch).Assembly));
+            Assert.StartsWith("UnsetPatch: Method (no type).(no member) not found", e.Message);
+        }
+
+        [Fact]
+        public void A_hub_spec_missing_an_entry_logs_it_and_a_setting_keeps_its_default()
+        {
+            var logged = new List<string>();
+            var host = new DelegateHost(new Dictionary<string, object>(), logged.Add);
+            Assert.Equal(("RenriMex Hub", true, 3.0, 2), (host.Route, host.AddToggle("a", "A", true).Bool, host.AddSlider("b", "B", 1, 7, 3).Number, host.AddChoice("c", "C", new[] { "x", "y", "z" }, 2).Index));
+            host.OnGameTick(() => { });
+            Assert.False(host.TryQuery("o", "n", 1, out double _));
+            Assert.Contains("[host] the Hub offers no OnGameTick; skipped", logged);
+        }
+
+        [Fact]
         public void J3_the_settings_file_feeds_the_tunables_and_a_change_reapplies_them()
         {
             string cfg = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(typeof(WealthMod).Assembly.Location)), "settings.cfg");
@@ -82,4 +102,8 @@ namespace AshWealth.Tests
             Assert.Contains("caravan_stay does not take nonsense", console);
         }
     }
+
+    /// <summary>A patch that names no target.</summary>
+    [GamePatch]
+    internal static class UnsetPatch { }
 }

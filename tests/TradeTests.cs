@@ -5,6 +5,7 @@ using Ascent.UI;
 using Ascent.Worlds;
 using Dec;
 using Xunit;
+using static AshWealth.Tests.GameFixture;
 
 namespace AshWealth.Tests
 {
@@ -136,7 +137,7 @@ namespace AshWealth.Tests
             Assert.True(Ok(steel, -5));
             Assert.False(Ok(ware, stock + 1));
             Assert.False(Ok(steel, -(TradeState.ColonyCountOf(steel) + 1)));
-            Assert.False(Ok(GameFixture.Unheld, -1));
+            Assert.False(Ok(Unheld, -1));
             car.Credits = 2;
             Assert.False(Ok(steel, -5));
             car.Credits = 5000;

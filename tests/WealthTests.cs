@@ -7,6 +7,7 @@ using Ascent.Worlds;
 using Dec;
 using Godot;
 using Xunit;
+using static AshWealth.Tests.GameFixture;
 
 namespace AshWealth.Tests
 {
@@ -15,8 +16,6 @@ namespace AshWealth.Tests
     {
         private readonly GameFixture _game;
         public WealthTests(GameFixture game) { _game = game; _game.Fresh(); }
-
-        private static ItemDec Item(string name) => Database<ItemDec>.Get(name);
 
         [Fact]
         public void J4_the_breakdown_and_the_value_table_are_dumped_to_the_log()
