@@ -19,7 +19,6 @@ namespace Ascent
         public Vector3I Position, Size;
         public AabbI(Vector3I position, Vector3I size) { Position = position; Size = size; }
         public Vector3I Center => new Vector3I(Position.X + Size.X / 2, Position.Y + Size.Y / 2, Position.Z + Size.Z / 2);
-        public override string ToString() => Position + "+" + Size;
     }
 
     public static class MapSpace

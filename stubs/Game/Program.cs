@@ -256,7 +256,6 @@ namespace Ascent
         {
             string[] parts = arg.Split('|', 2);
             var d = new Destination { Label = parts[0].Trim(), Description = parts.Length > 1 ? parts[1].Trim() : "" };
-            World.Active.Destinations.Add(d);
             DialogMaker.MakeTextBoxWithConfirm("Discovered a new location", d.Label + ": " + d.Description, () =>
             {
                 d.Discovered = true;

@@ -31,7 +31,6 @@ namespace Ascent.Worlds
         public static World Active { get; internal set; }
         public Map ActiveMap { get; internal set; }
         public WorldTime Time { get; } = new WorldTime();
-        internal readonly List<Destination> Destinations = new List<Destination>();
 
         /// <summary>Raised when the player accepts a discovered location.</summary>
         public static event Action<Destination> DestinationDiscovered;

@@ -219,15 +219,12 @@ namespace Godot
 
     public class StyleBoxFlat : StyleBox
     {
+        internal int BorderWidth, CornerRadius;
+        internal float ContentMargin;
         public Color BgColor { get; set; }
         public Color BorderColor { get; set; }
         public int BorderWidthLeft { get; set; }
-        public int BorderWidthTop { get; set; }
-        public int BorderWidthRight { get; set; }
-        public int BorderWidthBottom { get; set; }
-        public int CornerRadius { get; private set; }
-        public float ContentMargin { get; private set; }
-        public void SetBorderWidthAll(int width) { BorderWidthLeft = BorderWidthTop = BorderWidthRight = BorderWidthBottom = width; }
+        public void SetBorderWidthAll(int width) => BorderWidth = BorderWidthLeft = width;
         public void SetCornerRadiusAll(int radius) => CornerRadius = radius;
         public void SetContentMarginAll(float margin) => ContentMargin = margin;
     }
@@ -300,7 +297,6 @@ namespace Godot
         public static Vector2 operator *(Vector2 a, Vector2 b) => new Vector2(a.X * b.X, a.Y * b.Y);
         public static Vector2 operator *(Vector2 a, float s) => new Vector2(a.X * s, a.Y * s);
         public static Vector2 operator /(Vector2 a, float s) => new Vector2(a.X / s, a.Y / s);
-        public override string ToString() => $"({X:0.#}, {Y:0.#})";
     }
 
     public struct Vector3
@@ -324,7 +320,6 @@ namespace Godot
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
         public static bool operator ==(Vector3I a, Vector3I b) => a.Equals(b);
         public static bool operator !=(Vector3I a, Vector3I b) => !a.Equals(b);
-        public override string ToString() => $"({X}, {Y}, {Z})";
     }
 
     public static class Mathf
