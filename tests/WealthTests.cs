@@ -118,6 +118,11 @@ namespace AshWealth.Tests
             Assert.True(WealthPanel.IsOpen);
             _game.Run("tick 1", "key P");
             Assert.False(WealthPanel.IsOpen);
+            // Grouped with the game's toggles: opening another of its panels closes this one.
+            _game.Run("tick 1", "key P");
+            Assert.Contains("Colonists panel opened", _game.Click("Colonists"));
+            Assert.False(WealthPanel.IsOpen);
+            _game.Click("Colonists");
         }
 
         [Fact]
