@@ -261,8 +261,9 @@ public static class CaravanRaid
         Cleanup();
         _target = null;
         _pending = null;
-        // _lastRaidDay and _nextRollDay are kept, so the cooldown and roll schedule carry across
-        // loads.
+        // The cooldown and roll schedule start over too, since the loaded world's days need not
+        // follow the last one's.
+        _lastRaidDay = -999; _nextRollDay = 0;
         _telegraphAt = -1;
     }
 

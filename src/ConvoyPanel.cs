@@ -157,7 +157,7 @@ public static class ConvoyPanel
         _dispatch.AddThemeFontSizeOverride("font_size", F(16f)); _dispatch.AddThemeColorOverride("font_color", CGold);
         _dispatch.Pressed += DoDispatch;
         _body.AddChild(_dispatch);
-        UpdateEstimate();
+        UpdateRows(); UpdateEstimate();
     }
 
     static void AddRow(Control inner, ItemDec dec, int have, float y, float w, float rowH)

@@ -83,8 +83,8 @@ namespace AshWealth
             {
                 int taken = TradeState.TakeColonyItems(c.Item, c.Quantity);
                 // If fewer items come back than required, the credit and rep steps are skipped,
-                // and the items already taken are not returned here.
-                if (taken < c.Quantity) { WealthMod.Log($"[req] fulfill short ({taken}/{c.Quantity}) — aborted"); return false; }
+                // and the items already taken are given back to the colony.
+                if (taken < c.Quantity) { TradeState.ReturnColonyItems(c.Item, taken); WealthMod.Log($"[req] fulfill short ({taken}/{c.Quantity}) — aborted"); return false; }
                 TradeState.GrantCredits(c.RewardCredits);
                 FactionRep.Add(c.Faction, c.RewardRep);
                 // Removal precedes StartCooldown, so the faction moves straight from active to

@@ -387,10 +387,10 @@ namespace AshWealth
                     if (NextArrivalDay < 0) ScheduleNext(now); // first run: schedule, don't fire immediately
                     else if (now >= NextArrivalDay)
                     {
-                        // Arrive may set NextArrivalDay itself on a refused or empty pick, but
-                        // ScheduleNext right after overwrites it with the normal gap.
+                        // Arrive sets NextArrivalDay itself on a refused or empty pick; the normal
+                        // gap is scheduled only when it didn't.
                         Arrive(now);
-                        ScheduleNext(now);
+                        if (NextArrivalDay <= now) ScheduleNext(now);
                     }
                 }
             }
@@ -582,6 +582,8 @@ namespace AshWealth
 
         /// <summary>Remove colony units of exactly this decl. Returns units removed.</summary>
         public static int TakeColonyItems(ItemDec dec, int qty) => RemoveUnits(dec, qty);
+        /// <summary>Drop units of this decl beside a colonist. Returns units spawned.</summary>
+        public static int ReturnColonyItems(ItemDec dec, int qty) => SpawnUnits(dec, qty, null);
 
         public static void GrantCredits(int amount) { if (amount > 0) Credits += amount; }
 

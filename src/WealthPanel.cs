@@ -103,9 +103,8 @@ namespace AshWealth {
         /// entities), so a game with no colony loaded can't open an empty panel.
         /// </summary>
         public static void OnToggle(bool on) {
-            // With no map, the button can end up pressed while no panel opens. Nothing here resets
-            // it.
-            if (on) { if (WealthModel.HasActiveMap()) { WealthHistory.PrimeNow(); Open(); } }
+            // With no map no panel opens, so the button is released again.
+            if (on) { if (WealthModel.HasActiveMap()) { WealthHistory.PrimeNow(); Open(); } else if (_button != null && GodotObject.IsInstanceValid(_button)) _button.ButtonPressed = false; }
             else Close();
         }
 
@@ -310,7 +309,7 @@ namespace AshWealth {
             }
             if (_empty != null) _empty.Visible = false;
 
-            // Y range padded around the data; flat series get a synthetic ±1 span so the divide is safe.
+            // Y range padded around the data; flat series get a synthetic ±1 margin so the divide is safe.
             float mn = float.MaxValue, mx = float.MinValue;
             for (int i = 0; i < n; i++) {
                 float v = SeriesValue(samples[i]);
@@ -319,10 +318,10 @@ namespace AshWealth {
             }
             float span = mx - mn;
             // A spread within 0.2% of the peak, or at most 0.001, counts as flat. For example,
-            // peak 5000 and span 8 is flat (limit 10), and the range becomes 4999–5001.
+            // peak 5000 and span 8 is flat (limit 10), and the range becomes 4991–5001.
             bool flat = span <= Mathf.Max(0.001f, Math.Abs(mx) * 0.002f);
             // Otherwise 8% headroom goes on each side. For example, 100–200 plots over 92–208.
-            float lo = flat ? mx - 1f : mn - span * 0.08f;
+            float lo = flat ? mn - 1f : mn - span * 0.08f;
             float hi = flat ? mx + 1f : mx + span * 0.08f;
             float range = Math.Max(0.001f, hi - lo);
 

@@ -207,9 +207,9 @@ namespace AshWealth
         private static float CheapestInCategory(ItemCategoryDec cat, string recipeName, System.Func<ItemDec, float> unitsNeeded)
         {
             float best = float.PositiveInfinity;
-            // Either list being null counts as unusable; the warning key is per recipe and
+            // Both lists being null counts as unusable; the warning key is per recipe and
             // category, so it logs once.
-            if (cat == null || cat.Items == null || cat.ChildCategories == null)
+            if (cat == null || (cat.Items == null && cat.ChildCategories == null))
             {
                 WarnOnce("emptycat:" + recipeName + ":" + (cat?.DecName ?? "null"),
                          "recipe for '" + recipeName + "' has an ingredient category '" + (cat?.DecName ?? "null") + "' that yields no usable ItemDec");

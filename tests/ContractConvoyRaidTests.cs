@@ -65,6 +65,9 @@ namespace AshWealth.Tests
             _game.Click("all", after: "\n   Medicine\n", exact: true);
             // 12 × 0.85 × 1.25 (settlers want medicine) rounds to 13 a unit.
             Assert.Contains($"Estimated proceeds: ~{have * 13:n0} cr", _game.Run("ui"));
+            // Stepping to another destination keeps the staged count on its row.
+            _game.Click("›", after: "Destination:", exact: true);
+            Assert.Contains($"\n   Medicine\n   have {have:n0}\n   {have}\n", _game.Run("ui"));
             _game.Click("Dispatch Convoy");
             _game.ClosePanel();
             ConvoyPanel.Close();
@@ -72,7 +75,10 @@ namespace AshWealth.Tests
             Assert.InRange(convoy.ReturnDay - convoy.DepartDay, 5, 9);
             Assert.Equal(0, TradeState.ColonyCountOf(Item("Medicine")));
             string log = "";
-            for (int i = 0; i < 10 && TradeConvoys.Active.Count > 0; i++) log += _game.Run("tick 100");
+            // Caravans come by the new route meanwhile; no ambush on them may move credits or standing.
+            WealthTunables.Ambushes = false;
+            try { for (int i = 0; i < 10 && TradeConvoys.Active.Count > 0; i++) log += _game.Run("tick 100"); }
+            finally { WealthTunables.Ambushes = true; }
             bool ambushed = log.Contains("ambushed=True");
             Assert.Contains($"[convoy] returned from Test Settler Outpost 1: gross {have * 13}", log);
             Assert.InRange(TradeState.Credits, ambushed ? have * 13 * 0.4 : have * 13, ambushed ? have * 13 * 0.65 : have * 13);
@@ -116,6 +122,26 @@ namespace AshWealth.Tests
             Assert.Contains("Ambush repelled!", _game.Run("ui"));
             Assert.InRange(TradeState.Credits, 300, 699);
             Assert.Equal(54, FactionRep.Get("remnant"));
+            // A world loaded from a day before that raid rolls its own ambushes without waiting for it.
+            string save = System.IO.Path.GetTempFileName();
+            _game.Run("save " + save);
+            World.Active.Time.CurrentTime.TotalDays += 30;
+            Ambushed("Remnant");
+            _game.Run("load " + save);
+            double stay = WealthTunables.StayDays;
+            try
+            {
+                WealthTunables.StayDays = 40;
+                _game.SendCaravan("Settler");
+                string log = "";
+                for (int i = 0; i < 100 && !log.Contains("[raid] telegraphed"); i++)
+                {
+                    World.Active.Time.CurrentTime.TotalDays += 0.25;
+                    log += _game.Run("tick 1");
+                }
+                Assert.Contains("[raid] telegraphed on ", log);
+            }
+            finally { WealthTunables.StayDays = stay; }
         }
 
         [Fact]

@@ -32,7 +32,8 @@ namespace AshWealth.Tests
         {
             // Knife: (8 Steel at 3 + 15 work) × 1.35.
             Assert.Equal(52.65f, WealthValue.ValueOf(Item("Knife")), 2);
-            // Bandage: the cheaper textile (2 Cloth at 2) + 4 work, × 1.35, over a yield of 2.
+            // Bandage: the cheaper textile (2 Cloth at 2) + 4 work, × 1.35, over a yield of 2. Textiles,
+            // like RawFood, has no child categories: that list is null.
             Assert.Equal(5.4f, WealthValue.ValueOf(Item("Bandage")), 2);
             // SimpleMeal: 0.5 nutrition takes 10 raw food at 0.05; the cheapest is worth 1, + 5 work.
             Assert.Equal(20.25f, WealthValue.ValueOf(Item("SimpleMeal")), 2);
@@ -123,6 +124,16 @@ namespace AshWealth.Tests
             Assert.Contains("Colonists panel opened", _game.Click("Colonists"));
             Assert.False(WealthPanel.IsOpen);
             _game.Click("Colonists");
+            // A large series whose spread is under 0.2% of its peak stays inside the plot.
+            TradeState.Credits = 100000;
+            NewColony();
+            TradeState.Credits -= 100;
+            _game.Run("tick 20", "key P");
+            _game.Click("Total  ");
+            _game.Run("tick 1");
+            static IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
+            var wash = All(GameUI.Instance.GetNodeOrNull("AshWealthPanel")).OfType<Polygon2D>().Single().Polygon;
+            Assert.All(wash, p => Assert.InRange(p.Y, 0f, wash[0].Y));
         }
 
         [Fact]

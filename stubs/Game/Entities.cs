@@ -102,8 +102,10 @@ namespace Ascent.Entities
     public class ItemCategoryDec : Dec.Dec
     {
         public List<ItemDec> Items { get; set; } = new List<ItemDec>();
-        public List<ItemCategoryDec> ChildCategories { get; set; } = new List<ItemCategoryDec>();
-        public IEnumerable<ItemDec> GetAllItemsRecursive() => Items.Concat(ChildCategories.SelectMany(c => c.GetAllItemsRecursive()));
+        /// <summary>Left null when a category has none, as an unset Dec list is.</summary>
+        public List<ItemCategoryDec> ChildCategories { get; set; }
+        public IEnumerable<ItemDec> GetAllItemsRecursive()
+            => (Items ?? Enumerable.Empty<ItemDec>()).Concat((ChildCategories ?? Enumerable.Empty<ItemCategoryDec>()).SelectMany(c => c.GetAllItemsRecursive()));
     }
 
     public class BuildSiteDec_Furniture : EntityDec { public EntityDec Building { get; set; } }
