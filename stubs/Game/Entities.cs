@@ -105,7 +105,7 @@ namespace Ascent.Entities
         /// <summary>Left null when a category has none, as an unset Dec list is.</summary>
         public List<ItemCategoryDec> ChildCategories { get; set; }
         public IEnumerable<ItemDec> GetAllItemsRecursive()
-            => (Items ?? Enumerable.Empty<ItemDec>()).Concat((ChildCategories ?? Enumerable.Empty<ItemCategoryDec>()).SelectMany(c => c.GetAllItemsRecursive()));
+            => Items.Concat((ChildCategories ?? Enumerable.Empty<ItemCategoryDec>()).SelectMany(c => c.GetAllItemsRecursive()));
     }
 
     public class BuildSiteDec_Furniture : EntityDec { public EntityDec Building { get; set; } }
