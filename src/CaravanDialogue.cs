@@ -154,8 +154,7 @@ public static class CaravanDialogue
 
             // The lambda holds its own reference to this caravan, so each button opens the
             // dialogue for the caravan it was built for.
-            TradeCaravan captured = car;
-            b.Pressed += () => OpenDialogue(captured);
+            b.Pressed += () => OpenDialogue(car);
             _markerLayer.AddChild(b);
             return b;
         }
@@ -253,12 +252,9 @@ public static class CaravanDialogue
 
             choices.Add(WealthI18n.L("\"Safe travels.\"   —   Send them on their way"));
             colors.Add(CGold);
-            {
-                TradeCaravan me = car;
-                // The dialogue closes before Dismiss, so it is already gone by the time the
-                // caravan leaves.
-                actions.Add(() => { CloseDialogue(); TradeState.Dismiss(me); });
-            }
+            // The dialogue closes before Dismiss, so it is already gone by the time the
+            // caravan leaves.
+            actions.Add(() => { CloseDialogue(); TradeState.Dismiss(car); });
 
             choices.Add(WealthI18n.L("Close   —   keep them here"));
             colors.Add(CInkDim);

@@ -84,7 +84,7 @@ public static class CaravanSpawner
             var leader = agents[0];
             group = grp;
             WealthMod.Log($"[caravan] spawned {agents.Count} pawn(s), leader '{leader?.ShortNameOrLabel}', " +
-                          $"faction {((Dec.Dec)grp.Faction)?.DecName}");
+                          $"faction {grp.Faction?.DecName}");
             return leader;
         }
         catch (Exception ex)

@@ -65,7 +65,7 @@ public static class ConvoyPanel
             if (!WealthModel.HasActiveMap()) return;
             // Reopening replaces the old layer rather than stacking a second one.
             if (IsOpen) Close();
-            Node? root = GameUI.Instance != null && GodotObject.IsInstanceValid(GameUI.Instance) ? (Node)GameUI.Instance : GameRoot.MainNode;
+            Node? root = GameUI.Instance != null && GodotObject.IsInstanceValid(GameUI.Instance) ? GameUI.Instance : GameRoot.MainNode;
             if (root == null) return;
             // MainNode supplies the viewport even when the panel is parented under GameUI.
             Vector2 vp = GameRoot.MainNode!.GetViewport().GetVisibleRect().Size;

@@ -107,8 +107,7 @@ public static class EventLetters
             b.Alignment = HorizontalAlignment.Left;
             // The current letter is captured for the click handler, so a later rebuild or removal
             // cannot change which letter it opens.
-            Letter captured = letter;
-            b.Pressed += () => OpenLetter(captured);
+            b.Pressed += () => OpenLetter(letter);
             _stack.AddChild(b);
         }
     }

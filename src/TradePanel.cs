@@ -69,7 +69,7 @@ public static class TradePanel
             // Tick does nothing until Open succeeds.
             if (!WealthModel.HasActiveMap()) return;
             Node? root = (GameUI.Instance != null && GodotObject.IsInstanceValid(GameUI.Instance))
-                ? (Node)GameUI.Instance : GameRoot.MainNode;
+                ? GameUI.Instance : GameRoot.MainNode;
             if (root is null) return;
             var vp = GameRoot.MainNode.GetViewport().GetVisibleRect().Size;
             // Card sized from the active screen (no hardcoded design size): a share of the
@@ -142,12 +142,12 @@ public static class TradePanel
         float lx = 24 * S, listW = W - 48 * S;
         MakeColHeaders(lx, listW);
 
-        var yours = TradeState.SellInventory().ToDictionary(t => t.Item1, t => t.Item2);
+        var yours = TradeState.SellInventory().ToDictionary(t => t.Dec, t => t.Qty);
         // One row per commodity either side carries, largest caravan stock first, then by value.
-        var stock = car.StockItems().ToDictionary(t => t.Item1, t => t.Item2);
+        var stock = car.StockItems().ToDictionary(t => t.dec, t => t.units);
         // Union covers items only you hold (caravan stock 0) and items only the caravan holds
         // (your count 0); the missing side defaults to 0 in GetValueOrDefault.
-        var rows = yours.Keys.Union(stock.Keys).OrderByDescending(d => stock.GetValueOrDefault(d)).ThenByDescending(d => (float)WealthValue.ValueOf(d)).ToList();
+        var rows = yours.Keys.Union(stock.Keys).OrderByDescending(d => stock.GetValueOrDefault(d)).ThenByDescending(d => WealthValue.ValueOf(d)).ToList();
 
         float listY = HeaderH, listBottom = H - FooterH;
         var scroll = new ScrollContainer { Position = new Vector2(lx, listY), Size = new Vector2(listW, listBottom - listY) };
@@ -156,8 +156,8 @@ public static class TradePanel
         // stays still while the rows scroll; it is added before the scroll so it draws beneath it.
         var rowsPanel = new Panel
         {
-            Position = new Vector2(scroll.Position.X, scroll.Position.Y),
-            Size = new Vector2(scroll.Size.X, scroll.Size.Y),
+            Position = scroll.Position,
+            Size = scroll.Size,
         };
         var rowPanelStyle = new StyleBoxFlat { BgColor = CPanel };
         rowPanelStyle.SetCornerRadiusAll(Mathf.RoundToInt(4 * S));

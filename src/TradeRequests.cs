@@ -113,7 +113,7 @@ namespace AshWealth
                     StartCooldown(c.Faction);
                     WealthMod.Log("[req] " + c.Faction + " contract expired");
                     // A failing notice is swallowed so it cannot stop the remaining expirations.
-                    try { string f = TradeCaravan.FactionLabel(c.Faction) + " contract expired"; WealthEvents.ShowNotice(f, $"You failed to deliver {c.Quantity} {c.Item?.Label ?? c.DecName} in time. Their regard has cooled."); } catch { }
+                    try { WealthEvents.ShowNotice(TradeCaravan.FactionLabel(c.Faction) + " contract expired", $"You failed to deliver {c.Quantity} {c.Item?.Label ?? c.DecName} in time. Their regard has cooled."); } catch { }
                 }
             }
             catch (Exception e) { WealthMod.Log("[req] tick error: " + e.Message); }

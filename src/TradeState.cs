@@ -507,7 +507,7 @@ namespace AshWealth
             if (deltas != null)
             {
                 // Holdings are looked up by decl, matching what RemoveUnits later takes from.
-                var invByDec = SellInventory().ToDictionary(t => t.Item1, t => t.Item2); // dec-keyed, like ExecuteDeal's removal
+                var invByDec = SellInventory().ToDictionary(t => t.Dec, t => t.Qty); // dec-keyed, like ExecuteDeal's removal
                 foreach (var kv in deltas)
                 {
                     int d = kv.Value; if (d == 0) continue;

@@ -107,8 +107,7 @@ namespace AshWealth
                     // Clamping before the tier lookup keeps an indebted colony at tier 0 and keeps
                     // the total inside the v >= 0 validator.
                     float net = Math.Max(0f, WealthModel.Compute().NetWorth);
-                    double total = net;
-                    _snapTotal = total;
+                    _snapTotal = net;
                     _snapTier = WealthTiers.Of(net).Index;
                     _snapAt = now;
                 }

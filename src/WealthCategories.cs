@@ -47,8 +47,7 @@ namespace AshWealth
         /// </summary>
         public static bool IsBuildable(EntityDec dec)
         {
-            BuildableProps _;
-            return dec != null && dec.TryGetComponentProps(out _);
+            return dec != null && dec.TryGetComponentProps(out BuildableProps _);
         }
 
         /// <summary>
@@ -95,7 +94,7 @@ namespace AshWealth
             }
             catch (Exception e)
             {
-                WealthMod.Log("[cat] StructureValue(" + (((Dec.Dec)dec).DecName ?? "?") + ") failed: " + e.Message);
+                WealthMod.Log("[cat] StructureValue(" + (dec.DecName ?? "?") + ") failed: " + e.Message);
             }
             // Also caches the partial or zero value left by an exception, so a failed dec is not
             // retried until Reset.

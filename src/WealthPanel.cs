@@ -124,7 +124,7 @@ namespace AshWealth {
         static void Open() {
             try {
                 var host = GameUI.Instance != null && GodotObject.IsInstanceValid(GameUI.Instance)
-                    ? (Node)GameUI.Instance : GameRoot.MainNode;
+                    ? GameUI.Instance : GameRoot.MainNode;
                 if (host == null) return;
 
                 // Size to the viewport so it scales with monitor resolution + UI scaling.
@@ -276,11 +276,9 @@ namespace AshWealth {
                 btn.AddThemeFontSizeOverride("font_size", F(14f));
                 btn.AddThemeColorOverride("font_color", CInk);
                 btn.Alignment = HorizontalAlignment.Left;
-                // A per-iteration copy, so each lambda keeps its own selection.
-                WealthCat? captured = item;   // null = TOTAL WEALTH (default)
                 // Only marks the selection dirty. The graph changes on the next Refresh, which
-                // Tick calls while the panel is open.
-                btn.Pressed += () => { _selected = captured; _selDirty = true; };  // swap the graphed series
+                // Tick calls while the panel is open. A null item selects TOTAL WEALTH.
+                btn.Pressed += () => { _selected = item; _selDirty = true; };  // swap the graphed series
                 panel.AddChild(btn);
                 _legend.Add(btn);
             }

@@ -217,7 +217,6 @@ namespace AshWealth
             }
 
             var members = cat.GetAllItemsRecursive();
-            float best2 = float.PositiveInfinity;
             // A category can list the same item more than once; price each only once.
             foreach (var hit in members.Distinct())
             {
@@ -228,9 +227,8 @@ namespace AshWealth
                 // This recurses into ValueOf, so a member already being priced returns its guess
                 // via the cycle guard.
                 float c = ValueOf(hit) * q;
-                if (c < best2) best2 = c;
+                if (c < best) best = c;
             }
-            best = best2;
             // No member was priceable; the same key as above keeps this to one warning per recipe
             // and category.
             if (float.IsPositiveInfinity(best))
