@@ -198,11 +198,11 @@ namespace AshWealth
                 var byGroup = ItemsByGroup();
                 // Each wanted group is equally likely, whatever its multiplier.
                 Grp group = wants.Keys.ElementAt(rng.Next(wants.Count));
-                if (!byGroup.TryGetValue(group, out var give) || give.Count == 0) return null;
+                if (!byGroup.TryGetValue(group, out var items) || items.Count == 0) return null;
                 // Prefer raw materials over finished goods; fall back to the whole group.
-                var raw = give.Where(i => !TradeState.IsFinishedGood(i)).OrderBy(WealthValue.ValueOf).ToList();
+                var raw = items.Where(i => !TradeState.IsFinishedGood(i)).OrderBy(WealthValue.ValueOf).ToList();
                 // If all are finished goods, the group is used as listed, unsorted.
-                if (raw.Count == 0) raw = give;
+                if (raw.Count == 0) raw = items;
                 // 5 items gives the first 3, and 1 item gives 1. The list is never empty here.
                 int cheaper = Math.Max(1, raw.Count / 2 + 1);
                 return raw[rng.Next(cheaper)];

@@ -169,13 +169,13 @@ public static class TradePanel
         float rowH = 42f * S;
         // Rows are narrower than the list so the vertical scrollbar does not cover the last
         // column.
-        float listW2 = listW - 18f * S; // leave scrollbar room
+        float rowW = listW - 18f * S; // leave scrollbar room
         // The height is at least the visible list height, so a short list still fills the scroll
         // area; rows at 42*S each decide the scroll length beyond that.
-        var inner = new Control { CustomMinimumSize = new Vector2(listW2, System.Math.Max(listBottom - listY, rows.Count * rowH)) };
+        var inner = new Control { CustomMinimumSize = new Vector2(rowW, System.Math.Max(listBottom - listY, rows.Count * rowH)) };
         scroll.AddChild(inner);
         for (int i = 0; i < rows.Count; i++)
-            AddRow(inner, rows[i], yours.GetValueOrDefault(rows[i]), stock.GetValueOrDefault(rows[i]), i * rowH, listW2, rowH, i);
+            AddRow(inner, rows[i], yours.GetValueOrDefault(rows[i]), stock.GetValueOrDefault(rows[i]), i * rowH, rowW, rowH, i);
 
         BuildFooter();
         UpdateTotals();

@@ -77,7 +77,7 @@ namespace AshWealth
             float cached;
             if (_structVal.TryGetValue(dec, out cached)) return cached;
 
-            float labor = 0f;
+            float value = 0f;
             try
             {
                 BuildableProps bp;
@@ -85,11 +85,11 @@ namespace AshWealth
                 {
                     if (bp.BuildCosts != null)
                         foreach (var kv in bp.BuildCosts)                              // materials the structure is built FROM
-                            labor += WealthValue.ValueOf(kv.Key) * kv.Value;
+                            value += WealthValue.ValueOf(kv.Key) * kv.Value;
                     // Example: a build cost of 10 units worth 2 each gives 20, so the value is (20
                     // + WorkAmount*WorkValue) * LaborMargin.
-                    labor += bp.WorkAmount * WealthValue.WorkValue;                    // labour to raise it
-                    labor *= WealthValue.LaborMargin;
+                    value += bp.WorkAmount * WealthValue.WorkValue;                    // labour to raise it
+                    value *= WealthValue.LaborMargin;
                 }
             }
             catch (Exception e)
@@ -98,8 +98,8 @@ namespace AshWealth
             }
             // Also caches the partial or zero value left by an exception, so a failed dec is not
             // retried until Reset.
-            _structVal[dec] = labor;
-            return labor;
+            _structVal[dec] = value;
+            return value;
         }
 
         /// <summary>Build the set of furniture-building decs: the Building of every furniture buildsite in the catalog.</summary>

@@ -227,16 +227,16 @@ namespace AshWealth {
                 BuildLegend(panel);
 
                 // --- footer: calls every visiting caravan home on demand ---
-                var crossBtn = new Button { Text = WealthI18n.L("⇠  Send Caravans Home"), Position = new Vector2(W - 256f * S, H - 44f * S), Size = new Vector2(230f * S, 32f * S) };
-                crossBtn.AddThemeFontSizeOverride("font_size", F(13f));
-                crossBtn.AddThemeColorOverride("font_color", new Color(0.96f, 0.82f, 0.40f, 1f));
-                crossBtn.TooltipText = WealthI18n.L("Send every visiting caravan on its way.\n\n" +
+                var sendHomeBtn = new Button { Text = WealthI18n.L("⇠  Send Caravans Home"), Position = new Vector2(W - 256f * S, H - 44f * S), Size = new Vector2(230f * S, 32f * S) };
+                sendHomeBtn.AddThemeFontSizeOverride("font_size", F(13f));
+                sendHomeBtn.AddThemeColorOverride("font_color", new Color(0.96f, 0.82f, 0.40f, 1f));
+                sendHomeBtn.TooltipText = WealthI18n.L("Send every visiting caravan on its way.\n\n" +
                     "Use this if traders are stuck in your colony and won't leave — they'll walk off the map under their " +
                     "own orders. Nothing is deleted.");
                 // Every exception from the notice or from the send-home call is swallowed, so a
                 // failing press does nothing visible.
-                crossBtn.Pressed += () => { try { WealthEvents.ShowNotice("Caravans sent home", TradeState.SendAllCaravansHome()); } catch { } };
-                panel.AddChild(crossBtn);
+                sendHomeBtn.Pressed += () => { try { WealthEvents.ShowNotice("Caravans sent home", TradeState.SendAllCaravansHome()); } catch { } };
+                panel.AddChild(sendHomeBtn);
 
                 // Open resets both flags so the new widgets get filled in right away, whatever
                 // state the last session left.
@@ -265,10 +265,9 @@ namespace AshWealth {
             float pitchX = (W - 2f * pad) / cols, pitchY = 30f * S;
             for (int i = 0; i < entries; i++) {
                 WealthCat? item = i == 0 ? (WealthCat?)null : WealthCategories.Order[i - 1];
-                // The names are swapped: "col" is the grid row (i / 4) and "row" is the column (i
-                // % 4). For example, i = 5 lands at x slot 1, y slot 1.
-                int col = i / cols, row = i % cols;
-                var p = new Vector2(pad + row * pitchX, y + col * pitchY);
+                // Rows fill left to right. For example, i = 5 lands at x slot 1, y slot 1.
+                int row = i / cols, col = i % cols;
+                var p = new Vector2(pad + col * pitchX, y + row * pitchY);
                 var sw = new ColorRect { Color = SeriesColor(item), Position = p + new Vector2(0, 5f * S), Size = new Vector2(14 * S, 14 * S) };
                 panel.AddChild(sw);
 
@@ -372,10 +371,10 @@ namespace AshWealth {
             if (!_selected.HasValue)
             foreach (var m in WealthHistory.Milestones) {
                 if (m.Day < dayA || m.Day > dayB) continue;
-                float mx2 = (float)((m.Day - dayA) / daySpan) * PlotW;
-                AddLine(_gfxFront, new[] { new Vector2(mx2, 0f), new Vector2(mx2, PlotH) }, CMilestone, 1f);
+                float markerX = (float)((m.Day - dayA) / daySpan) * PlotW;
+                AddLine(_gfxFront, new[] { new Vector2(markerX, 0f), new Vector2(markerX, PlotH) }, CMilestone, 1f);
                 // The label is pulled left near the right edge so it stays within the plot.
-                MakeLabel(_gfxFront, m.Name, new Vector2(Math.Min(mx2 + 4f * S, PlotW - 96f * S), 4f * S), F(12f), CMilestone);
+                MakeLabel(_gfxFront, m.Name, new Vector2(Math.Min(markerX + 4f * S, PlotW - 96f * S), 4f * S), F(12f), CMilestone);
             }
 
             // "Now" dot at the latest point.
