@@ -13,7 +13,7 @@ using Godot;
 namespace AshWealth;
 
 /// <summary>
-/// Opt-in ambushes (#37): a random raid group telegraphed ahead of time. Repelling
+/// Opt-in ambushes: a random raid group telegraphed ahead of time. Repelling
 /// it earns credits and goodwill; losing the caravan costs standing.
 /// </summary>
 public static class CaravanRaid

@@ -166,7 +166,7 @@ public static class CaravanSpawner
     }
 
     /// <summary>
-    /// Rescue sweep (#47): route every visiting non-player group home by the map
+    /// Rescue sweep: route every visiting non-player group home by the map
     /// edge. Returns how many groups were sent.
     /// </summary>
     public static int SendAllVisitorsHome(Map map)

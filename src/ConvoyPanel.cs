@@ -245,7 +245,7 @@ public static class ConvoyPanel
         double now = TradeState.Now();
         // Min is safe here because the empty case returned above.
         int soon = act.Min(c => c.DaysLeft(now));
-        return $"Convoys out: {act.Count}/{3}  ·  next back in {soon}d";
+        return $"Convoys out: {act.Count}/{TradeConvoys.MaxOut}  ·  next back in {soon}d";
     }
 
     // ---- UI helpers (same pattern as the other wealth panels) ----

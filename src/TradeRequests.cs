@@ -25,7 +25,7 @@ namespace AshWealth
             /// The value is rounded up and floored at 0, so 2.1 days left shows as 3 and an overdue
             /// contract shows as 0.
             /// </summary>
-            public int DaysLeft(double now) { return System.Math.Max(0, (int)System.Math.Ceiling(DeadlineDay - now)); }
+            public int DaysLeft(double now) { return Math.Max(0, (int)Math.Ceiling(DeadlineDay - now)); }
         }
 
         private const int CooldownBaseDays = 18;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using RenriMex.NativeKit;
-using AshWealth;
 using Ascent.Entities;
 using Ascent.Maps;
 using Godot;

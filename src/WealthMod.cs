@@ -76,8 +76,8 @@ namespace AshWealth
                 // Settings surface (its own guard: a host refusal must not cancel the rest of startup).
                 try { WealthSettings.Declare(host); }
                 catch (Exception se) { Log("[settings] skipped: " + se.GetType().Name + " — " + se.Message); }
-                // Save key and version 1; the stored format must stay loadable under this version.
-                host.RegisterSaveData("renrimex.wealth", 1, TradeState.Save, TradeState.Load);
+                // Save key and blob version; the stored format must stay loadable under this version.
+                host.RegisterSaveData("renrimex.wealth", TradeState.BlobVersion, TradeState.Save, TradeState.Load);
                 host.Subscribe("DestinationDiscovered", TradeState.OnDestinationDiscovered);   // lazy route discovery, event-driven
                 // Publish net worth / tier / standing; consume ui.text_scale for panel layout.
                 try { WealthBroker.Install(host); }
