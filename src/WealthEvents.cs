@@ -27,8 +27,8 @@ namespace AshWealth
             // CurrentTier keeps its last value off-map. Readers must check HasTier.
             if (!WealthModel.HasActiveMap()) { HasTier = false; return; }   // no wealth readout on empty space / the start menu
             // If the metric throws, this check is skipped and no state changes.
-            float gold; try { gold = Metric(); } catch { return; }
-            CurrentTier = WealthTiers.Of(gold);
+            float worth; try { worth = Metric(); } catch { return; }
+            CurrentTier = WealthTiers.Of(worth);
             HasTier = true;
             if (!_baselineSet) { _baselineSet = true; _highestAnnounced = CurrentTier.Index; return; }   // first reading = baseline (no fanfare)
             // Compares against the highest tier announced, so dropping and regaining a tier stays
